@@ -1,0 +1,10 @@
+namespace Lleap.Simulator.Update.Library.Enums
+{
+    public enum NetworkSpeed
+    {
+        NotRetrieved,
+        NotApplicable,
+        OptimizedForSpeed,
+        OptimizedForStability
+    }
+}

@@ -1,0 +1,7 @@
+namespace Lleap.Simulator.Update.Library
+{
+    public class NetworkConfigurationDto
+    {
+        public string Profile { get; set; }
+    }
+}
