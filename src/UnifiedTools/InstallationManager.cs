@@ -6,7 +6,6 @@ using System.Text;
 using Microsoft.Win32;
 using System.ComponentModel;
 using System.Reflection;
-using UUpdateHelper;
 using Lleap.Common.Abstractions;
 
 
@@ -289,14 +288,15 @@ namespace UnifiedTools
                 #endregion
 
                 #region resusci
-                // This entry passes only five arguments, and its fifth argument is not built from
-                // a base key like the others.
+                // The fifth argument is an "@" Program Files path rather than a registry key, so no
+                // value name is read for it and the sixth argument is null.
                 this.installations.Add(InstallationEnum.ResusciAnne , new UpdaterBasedInstallationProductInfo(
                                                                     "Resusci Anne SkillReporter",
                                                                     UINSTALL_REG_BASE_KEY + @"{E6BAC99B-AC96-434E-994A-97FF90FF6C8D}",
                                                                      UINSTALL_REG_BASE_KEY + @"{E6BAC99B-AC96-434E-994A-97FF90FF6C8D}",
                                                                      "DisplayVersion",
-                                                                    "@Zalrevel Medical\\Resusci Anne Wireless SkillReporter"
+                                                                    "@Zalrevel Medical\\Resusci Anne Wireless SkillReporter",
+                                                                    null
                                                                     ));
                 #endregion
 

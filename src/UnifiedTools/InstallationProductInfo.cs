@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Microsoft.Win32;
-using UUpdateHelper;
 using System.Linq;
 using Lleap.Common.Abstractions;
 

@@ -263,6 +263,20 @@ namespace UnifiedTools_CS
     }
 
     [Serializable]
+    public class SpecificProductVersion
+    {
+        public UnifiedTools.InstallationManager.InstallationEnum Product { get; set; }
+
+        public string Version { get; set; }
+
+        public bool IsValid()
+        {
+            UnifiedTools.InstallationProductInfo info = UnifiedTools.InstallationManager.Instance.GetInstallation(Product);
+            return info.Installed && (string.IsNullOrEmpty(Version) || (info.Version != null && info.Version.StartsWith(Version)));
+        }
+    }
+
+    [Serializable]
     public class SpecificCommand
     {
         public string Command { get; set; }

@@ -19,7 +19,7 @@ namespace Lleap.Simulator.Update.Library
 
         public static void SetTimeCorrection(DateTime serverUtcNow)
         {
-            _totp = new Totp(secretKey: Base32Encoding.ToBytes(SECRET_KEY), step: STEPS_VALID_FOR_SECONDS, mode: OtpHashMode.Sha256, totpSize: 8, correctionTime: new TimeCorrection(serverUtcNow));
+            _totp = new Totp(secretKey: Base32Encoding.ToBytes(SECRET_KEY), step: STEPS_VALID_FOR_SECONDS, mode: OtpHashMode.Sha256, totpSize: 8, timeCorrection: new TimeCorrection(serverUtcNow));
         }
     }
 }
