@@ -533,11 +533,11 @@ namespace UnifiedTools
 
         /// <summary>
         /// Returns the whole branch string, not just a flag, when it contains "beta" in any letter
-        /// case at a position after the first character. Otherwise it returns null.
+        /// case at any position, the first character included. Otherwise it returns null.
         /// </summary>
         public string GetBetaOrNull(InstallationManager.InstallationEnum product) {
             string br = this.GetBranchOrNull(product);
-            if (!string.IsNullOrEmpty(br) && br.IndexOf(BETA_INDICATOR, StringComparison.InvariantCultureIgnoreCase) > 0) {
+            if (!string.IsNullOrEmpty(br) && br.IndexOf(BETA_INDICATOR, StringComparison.InvariantCultureIgnoreCase) >= 0) {
                 return br;
             }
 

@@ -95,8 +95,8 @@ namespace UnifiedTools {
             key = this.MainRegistryPath + "\\" + key;
 
             if (key.Contains(@"HKEY_LOCAL_MACHINE\")) {
-                // Opens read-only and throws when the key does not exist.
-                RegistryAccessor.LocalMachine.OpenSubKey(key.Substring(@"HKEY_LOCAL_MACHINE\".Length), false).DeleteValue(value, false);
+                // Opens writable and throws when the key does not exist.
+                RegistryAccessor.LocalMachine.OpenSubKey(key.Substring(@"HKEY_LOCAL_MACHINE\".Length), true).DeleteValue(value, false);
             }
         }
 
