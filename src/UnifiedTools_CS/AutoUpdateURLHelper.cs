@@ -53,7 +53,7 @@ namespace UnifiedTools_CS
                 return url;
             }
 
-            if (!string.IsNullOrEmpty(customBetaLocation) && !customBetaLocation.EndsWith("/"))
+            if (location == AutoUpdateLocationEnum.Beta && !string.IsNullOrEmpty(customBetaLocation) && !customBetaLocation.EndsWith("/"))
             {
                 customBetaLocation += "/";
             }
