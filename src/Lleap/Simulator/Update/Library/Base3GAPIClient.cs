@@ -457,6 +457,7 @@ namespace Lleap.Simulator.Update.Library
         protected async Task<Result> SendAndForgetRequestAsync(HttpMethod httpMethod, Uri uri, HttpContent content, CancellationToken cancellationToken)
         {
             var message = new HttpRequestMessage(httpMethod, uri) { Content = content };
+            UpdateTotpHeader();
             var response = await _httpClient.SendAsync(message, cancellationToken);
             ThrowUnauthorizedIf401Response(response, uri);
 
