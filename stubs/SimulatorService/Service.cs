@@ -23,9 +23,9 @@ namespace SimulatorService
         private readonly HttpListener _listener = new HttpListener();
         private readonly SimulatorSettings _settings;
         private readonly object _lock = new object();
-        private readonly string _uploadFolder = Path.Combine(Path.GetTempPath(), "SimulatorService-" + Guid.NewGuid().ToString("N"));
 
         private readonly Dictionary<string, InstallationPackageManifest> _manifests = new Dictionary<string, InstallationPackageManifest>();
+        private readonly Dictionary<string, byte[]> _payloads = new Dictionary<string, byte[]>();
         private readonly List<ModuleStatusModel> _modules = new List<ModuleStatusModel>();
         private InstallationScheduleModel _lastInstall = new InstallationScheduleModel();
         private DhcpOrStaticDto _dhcpOrStatic = new DhcpOrStaticDto { Dhcp = true };
@@ -213,14 +213,10 @@ namespace SimulatorService
 
         private (int, object) Upload(HttpListenerRequest request, string idpackage, string action)
         {
-            string folder = Path.Combine(_uploadFolder, idpackage);
             if (request.HttpMethod == "DELETE" && action == "delete")
             {
                 _manifests.Remove(idpackage);
-                if (Directory.Exists(folder))
-                {
-                    Directory.Delete(folder, true);
-                }
+                _payloads.Remove(idpackage);
                 return (200, true);
             }
             if (request.HttpMethod != "PUT" || (action != "manifest" && action != "payload"))
@@ -228,20 +224,28 @@ namespace SimulatorService
                 return (404, "unknown endpoint");
             }
 
-            byte[] file = FilePart(request, out string fileName);
+            byte[] file = FilePart(request);
             if (file == null)
             {
                 return (400, UploadResultDto.FromFileUploadStatus(FileUploadFailure.NoFilesAttached));
             }
 
-            Directory.CreateDirectory(folder);
-            string path = Path.Combine(folder, action == "manifest" ? "manifest.json" : Path.GetFileName(fileName));
-            File.WriteAllBytes(path, file);
-            if (action == "manifest")
+            if (action == "payload")
             {
+                _payloads[idpackage] = file;
+                return (200, UploadResultDto.FromMessage("payload received"));
+            }
+            string path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(path, file);
                 _manifests[idpackage] = InstallationPackageManifest.CreateFromFile(path);
             }
-            return (200, UploadResultDto.FromMessage(action + " received"));
+            finally
+            {
+                File.Delete(path);
+            }
+            return (200, UploadResultDto.FromMessage("manifest received"));
         }
 
         /// <summary>Installs the uploaded packages named (comma-separated), or all of them for an empty list.</summary>
@@ -292,10 +296,9 @@ namespace SimulatorService
             }
         }
 
-        /// <summary>The bytes and name of the file part of a multipart/form-data request, or null.</summary>
-        private static byte[] FilePart(HttpListenerRequest request, out string fileName)
+        /// <summary>The bytes of the file part of a multipart/form-data request, or null.</summary>
+        private static byte[] FilePart(HttpListenerRequest request)
         {
-            fileName = null;
             Match boundary = Regex.Match(request.ContentType ?? "", "boundary=\"?([^\";]+)");
             if (!boundary.Success)
             {
@@ -311,10 +314,8 @@ namespace SimulatorService
             foreach (string part in body.Split(new[] { "--" + boundary.Groups[1].Value }, StringSplitOptions.None))
             {
                 int headerEnd = part.IndexOf("\r\n\r\n");
-                Match name = Regex.Match(headerEnd < 0 ? "" : part.Substring(0, headerEnd), "filename=\"?([^\";\r\n]+)");
-                if (name.Success)
+                if (headerEnd >= 0 && part.Substring(0, headerEnd).Contains("filename="))
                 {
-                    fileName = name.Groups[1].Value;
                     string content = part.Substring(headerEnd + 4);
                     return Latin1.GetBytes(content.EndsWith("\r\n") ? content.Substring(0, content.Length - 2) : content);
                 }
@@ -325,10 +326,6 @@ namespace SimulatorService
         public void Dispose()
         {
             _listener.Close();
-            if (Directory.Exists(_uploadFolder))
-            {
-                Directory.Delete(_uploadFolder, true);
-            }
         }
     }
 }
