@@ -69,10 +69,10 @@ namespace SimulatorService
                 reply = (500, ex.Message);
             }
 
-            string text = reply.status != 200 && reply.body is string ? (string)reply.body : JsonConvert.SerializeObject(reply.body);
-            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            bool reason = reply.status != 200 && reply.body is string;
+            byte[] bytes = Encoding.UTF8.GetBytes(reason ? (string)reply.body : JsonConvert.SerializeObject(reply.body));
             context.Response.StatusCode = reply.status;
-            context.Response.ContentType = reply.body is string && reply.status != 200 ? "text/plain" : "application/json";
+            context.Response.ContentType = reason ? "text/plain" : "application/json";
             context.Response.ContentLength64 = bytes.Length;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
