@@ -77,9 +77,11 @@ namespace UnifiedTools.Tests
         [Fact]
         public void APatchIsValidOnlyWhenItsDownloadAnswers()
         {
-            using (var server = new LocalHttpServer(new Dictionary<string, string> { { "/patch.exe", "payload" } }))
+            var files = new Dictionary<string, string> { { "/a.exe", "payload" }, { "/b.exe", "payload" }, { "/c.exe", "payload" } };
+            using (var server = new LocalHttpServer(files))
             {
-                Assert.True(new PatchProductInfo("p", server.BaseUrl + "patch.exe", null, null).IsValid());
+                foreach (string path in files.Keys)
+                    Assert.True(new PatchProductInfo("p", server.BaseUrl + path.Substring(1), null, null).IsValid());
                 Assert.False(new PatchProductInfo("p", server.BaseUrl + "missing.exe", null, null).IsValid());
             }
         }

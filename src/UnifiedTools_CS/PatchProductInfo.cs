@@ -124,8 +124,10 @@ namespace UnifiedTools_CS
                     r.Timeout = 1000;
                     r.AddRange(0);
                     r.Headers.Add("Accept-Encoding", "gzip, deflate");
-                    WebResponse response = r.GetResponse();
-                    _canAccess = (response.ContentLength > 0);
+                    using (WebResponse response = r.GetResponse())
+                    {
+                        _canAccess = (response.ContentLength > 0);
+                    }
                 }
                 catch
                 {
