@@ -30,12 +30,9 @@ namespace SimulatorService
         private InstallationScheduleModel _lastInstall = new InstallationScheduleModel();
         private DhcpOrStaticDto _dhcpOrStatic = new DhcpOrStaticDto { Dhcp = true };
         private string _networkProfile;
-        private readonly Dictionary<string, string> _eapUserData = new Dictionary<string, string>();
         private string _connectedProfile;
         private Dictionary<string, string> _customSettings = new Dictionary<string, string>();
         private AUOptions? _auOptions;
-        private string _remoteAccessPassword;
-        private readonly List<string> _log = new List<string>();
 
         public Service(int port, SimulatorSettings settings)
         {
@@ -177,8 +174,7 @@ namespace SimulatorService
                         _networkProfile = Read<NetworkConfigurationDto>(request).Profile;
                         return (200, true);
                     case "POST serverobject/setnetworkeapuserdata":
-                        var eap = Read<SetNetworkEAPUserDataDto>(request);
-                        _eapUserData[eap.Profile] = eap.Xml;
+                        Read<SetNetworkEAPUserDataDto>(request);
                         return (200, true);
                     case "GET serverobject/getavailablewifinetworks":
                         return (200, new AvailableWifiNetworksDto
@@ -192,14 +188,12 @@ namespace SimulatorService
                         return (200, known);
 
                     case "POST service-user/setremoteaccess":
-                        _remoteAccessPassword = Read<SetRemoteAccessDto>(request).Password;
+                        Read<SetRemoteAccessDto>(request);
                         return (200, true);
                     case "POST serverobject/playsound":
                         return (200, File.Exists(Read<PlaySoundDto>(request).Path));
                     case "POST serverobject/log":
-                        string line = Read<LogDto>(request).LogText;
-                        _log.Add(line);
-                        Console.WriteLine("log: " + line);
+                        Console.WriteLine("log: " + Read<LogDto>(request).LogText);
                         return (200, true);
                     case "GET serverobject/getsimulatorcustomsettings":
                         return (200, new SimulatorCustomSettingsDto { Map = _customSettings });
