@@ -34,6 +34,7 @@ namespace UnifiedTools.Tests
         {
             _client.UploadPackage("Docs", "1.0");
             await _client.DeleteUploadDelete("Docs");
+            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => new SimulatorClient("Other").DeleteUploadDelete("Docs"));
             _client.UploadPackage("Video", "2.0");
             await _client.PostInstallStartAsync();
 
@@ -119,6 +120,7 @@ namespace UnifiedTools.Tests
             RunScriptResponseDto script = await _client.RunScript("echo hello; echo oops >&2", 1);
             Assert.Equal("hello\n", script.Result);
             Assert.Equal("oops\n", script.Error);
+            Assert.Equal("late\n", (await _client.RunScript("sleep 3; echo late", 5)).Result);
             Assert.True(await _client.Log("a log line"));
 
             var settings = new Dictionary<string, string> { { "Language", "nb" } };

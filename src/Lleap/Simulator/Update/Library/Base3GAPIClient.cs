@@ -110,6 +110,7 @@ namespace Lleap.Simulator.Update.Library
                 };
             }
 
+            _httpClient.Dispose();
             _httpClient = new HttpClient(handler);
 
             //Authentication Base
@@ -328,7 +329,11 @@ namespace Lleap.Simulator.Update.Library
                 var api = API_DeleteUploadDelete;
                 var uri = GetUri(api.Replace("{idpackage}", idpackage));
 
-                await SendRequestAsync<Task>(HttpMethod.Delete, uri, GetStringContent(string.Empty), GetCancellationToken());
+                var result = await SendAndForgetRequestAsync(HttpMethod.Delete, uri, GetStringContent(string.Empty), GetCancellationToken());
+                if (!result.IsSuccessful)
+                {
+                    throw result.Exceptions.FirstOrDefault();
+                }
             }
             catch (Exception ex)
             {

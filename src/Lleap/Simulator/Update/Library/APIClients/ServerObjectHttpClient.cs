@@ -246,7 +246,7 @@ namespace Lleap.Simulator.Update.Library.APIClients
             var uri = GetUri($"{API_ServerObject_Base}runscript");
             string json = JsonConvert.SerializeObject(new RunScriptDto { Script = script, Timeout = timeout });
 
-            var response = await SendRequestAsync<RunScriptResponseDto>(HttpMethod.Post, uri, GetStringContent(json), GetCancellationToken(2));
+            var response = await SendRequestAsync<RunScriptResponseDto>(HttpMethod.Post, uri, GetStringContent(json), GetCancellationToken(timeout + 2));
 
             if (response.IsSuccessful)
             {
