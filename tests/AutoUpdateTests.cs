@@ -21,7 +21,7 @@ namespace UnifiedTools.Tests
                 File.WriteAllLines(Path.Combine(folder, "Updater.txt"), new[] {
                     "versionUrl=http://updates.local/software/release/LLEAP/version.txt",
                     "downloadUrl=http://updates.local/software/release/LLEAP/patch.exe",
-                    "bigVersionUrl=http://updates.local/software/release/LLEAP/full_version.txt",
+                    "bigVersionUrl=http://updates.local/software/release/LLEAP/full_version.txt?channel=stable",
                     "bigDownloadUrl=http://updates.local/software/release/LLEAP/full.exe",
                     "title=LLEAP",
                     @"regMain=Software\Zalrevel Medical\Zalrevel Instructor Application",
@@ -34,7 +34,7 @@ namespace UnifiedTools.Tests
                 Assert.Equal("lleap.ico", info.Icon);
                 Assert.StartsWith("https://updates.local/software/release/LLEAP/version.txt?rnd=", info.GetUpdateVersionURL(false, Release));
                 Assert.StartsWith("https://updates.local/software/release/LLEAP/patch.exe?rnd=", info.GetUpdateDownloadURL(false, Release));
-                Assert.StartsWith("https://updates.local/software/release/LLEAP/full_version.txt?rnd=", info.GetUpdateVersionURL(true, Release));
+                Assert.StartsWith("https://updates.local/software/release/LLEAP/full_version.txt?channel=stable&rnd=", info.GetUpdateVersionURL(true, Release));
                 Assert.StartsWith("https://updates.local/software/release/LLEAP/full.exe?rnd=", info.GetUpdateDownloadURL(true, Release));
                 Assert.Equal("https://updates.local/software/release/LLEAP/notes.html", info.GetUpdateInformationURL(Release));
 

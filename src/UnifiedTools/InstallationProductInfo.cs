@@ -96,7 +96,9 @@ namespace UnifiedTools {
 
             if (key.Contains(@"HKEY_LOCAL_MACHINE\")) {
                 // Opens writable and throws when the key does not exist.
-                RegistryAccessor.LocalMachine.OpenSubKey(key.Substring(@"HKEY_LOCAL_MACHINE\".Length), true).DeleteValue(value, false);
+                using (var writable = RegistryAccessor.LocalMachine.OpenSubKey(key.Substring(@"HKEY_LOCAL_MACHINE\".Length), true)) {
+                    writable.DeleteValue(value, false);
+                }
             }
         }
 
@@ -154,14 +156,16 @@ namespace UnifiedTools {
                     var haspath = RegistryAccessor.LocalMachine.OpenSubKey(key.Substring(@"HKEY_LOCAL_MACHINE\".Length), false);
 
                     if (haspath != null)
-                        return haspath.GetSubKeyNames();
+                        using (haspath)
+                            return haspath.GetSubKeyNames();
                 }
 
                 if (key.StartsWith("HKEY_CURRENT_USER")) {
                     var haspath = RegistryAccessor.CurrentUser.OpenSubKey(key.Substring(@"HKEY_CURRENT_USER\".Length), false);
 
                     if (haspath != null)
-                        return haspath.GetSubKeyNames();
+                        using (haspath)
+                            return haspath.GetSubKeyNames();
                 }
 
                 return new string[0];
@@ -208,7 +212,9 @@ namespace UnifiedTools {
                         RegistryAccessor.GetValue(key, value, null) != null) {
                         try {
                             string subKey = key.Replace("HKEY_LOCAL_MACHINE\\", "");
-                            RegistryAccessor.LocalMachine.OpenSubKey(subKey, true).DeleteValue(value, false);
+                            using (var writable = RegistryAccessor.LocalMachine.OpenSubKey(subKey, true)) {
+                                writable.DeleteValue(value, false);
+                            }
                         } catch (Exception) {
                         }
                     }

@@ -146,26 +146,27 @@ namespace UnifiedTools
 
             string version = "";
 
-            Process p = Process.Start(psi);
-
-            if (elevate)
+            using (Process p = Process.Start(psi))
             {
-                p.WaitForExit();
-            }
-            else
-            {
-                while (!p.StandardOutput.EndOfStream)
+                if (elevate)
                 {
-                    version += p.StandardOutput.ReadLine();
+                    p.WaitForExit();
                 }
-            }
+                else
+                {
+                    while (!p.StandardOutput.EndOfStream)
+                    {
+                        version += p.StandardOutput.ReadLine();
+                    }
+                }
 
-            p.WaitForExit();
-            if (p.ExitCode != 0)
-            {
-                return null;
+                p.WaitForExit();
+                if (p.ExitCode != 0)
+                {
+                    return null;
+                }
+                return version;
             }
-            return version;
         }
 
         public override bool InitializeAutoUpdate(bool startInConfigure = false)
@@ -240,9 +241,17 @@ namespace UnifiedTools
 
         public override bool InstallDownloadedFile(string targetFile, out bool success, out string error)
         {
-            string retval = ExecuteTool("--upgrade \"--upgrade-path=" + targetFile + "\"", true);
-            success = retval != null;
-            error = null;
+            try
+            {
+                string retval = ExecuteTool("--upgrade \"--upgrade-path=" + targetFile + "\"", true);
+                success = retval != null;
+                error = null;
+            }
+            catch (Exception ex)
+            {
+                success = false;
+                error = ex.Message;
+            }
             return true;
         }
 
@@ -266,7 +275,7 @@ namespace UnifiedTools
         {
             try
             {
-                return (int.Parse(ExecuteTool("--upgrade-download-size")));
+                return (long.Parse(ExecuteTool("--upgrade-download-size")));
             }
             catch
             {

@@ -263,24 +263,24 @@ namespace UnifiedTools
                     updateVersionURL += "?";
                 }
 
-                updateVersionURL += "rnd=" + Guid.NewGuid().ToString();
+                updateVersionURL += (updateVersionURL.EndsWith("?") ? "" : "&") + "rnd=" + Guid.NewGuid().ToString();
 
                 if (!updateURL.Contains("?"))
                 {
                     updateURL += "?";
                 }
-                updateURL += "rnd=" + Guid.NewGuid().ToString();
+                updateURL += (updateURL.EndsWith("?") ? "" : "&") + "rnd=" + Guid.NewGuid().ToString();
 
                 if (!fullUpdaterVersionURL.Contains("?"))
                 {
                     fullUpdaterVersionURL += "?";
                 }
-                fullUpdaterVersionURL += "rnd=" + Guid.NewGuid().ToString();
+                fullUpdaterVersionURL += (fullUpdaterVersionURL.EndsWith("?") ? "" : "&") + "rnd=" + Guid.NewGuid().ToString();
                 if (!fullUpdaterURL.Contains("?"))
                 {
                     fullUpdaterURL += "?";
                 }
-                fullUpdaterURL += "rnd=" + Guid.NewGuid().ToString();
+                fullUpdaterURL += (fullUpdaterURL.EndsWith("?") ? "" : "&") + "rnd=" + Guid.NewGuid().ToString();
 
                 IRegistryKey key = RegistryAccessor.LocalMachine.OpenSubKey(regMain, RegistryKeyPermissionCheck.ReadSubTree);
                 currentVersion = new Version();

@@ -44,7 +44,7 @@ namespace UnifiedTools_CS
 
             if (url.StartsWith(HTTP_INDICATOR, StringComparison.InvariantCultureIgnoreCase))
             {
-                url = url.Replace(HTTP_INDICATOR, HTTPS_REPLACEMENT);
+                url = HTTPS_REPLACEMENT + url.Substring(HTTP_INDICATOR.Length);
             }
             Uri aUri;
 

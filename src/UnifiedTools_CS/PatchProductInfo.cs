@@ -322,11 +322,13 @@ namespace UnifiedTools_CS
                 psi.CreateNoWindow = true;
                 psi.RedirectStandardOutput = true;
 
-                Process p = Process.Start(psi);
-
-                while (!p.StandardOutput.EndOfStream)
+                using (Process p = Process.Start(psi))
                 {
-                    version += p.StandardOutput.ReadToEnd();
+                    while (!p.StandardOutput.EndOfStream)
+                    {
+                        version += p.StandardOutput.ReadToEnd();
+                    }
+                    p.WaitForExit();
                 }
             }
             return version;
