@@ -282,26 +282,26 @@ namespace Lleap.Simulator.Update.Library
                                 long fileSize = stream.Length;
                                 do
                                 {
-                                    progressPercent = (int)(((double)stream.Position / (double)fileSize) * 100);
+                                    progressPercent = (int)(((double)stream.Position / fileSize) * 100);
                                     progressCallback(progressPercent);
                                     Thread.Sleep(500);
                                 }
                                 while (progressPercent < 100);
                             });
 
-                            LogInfoCallback($"Upload starting");
+                            LogInfoCallback("Upload starting");
 
                             var cancellationToken = GetCancellationToken(timeoutSeconds);
-                            var result1 = SendRequestAsync<UploadResultDto>(HttpMethod.Put, uri, form, cancellationToken).Result;
-                            result = result1.Data;
-                            if (result1.IsSuccessful)
+                            var sendResult = SendRequestAsync<UploadResultDto>(HttpMethod.Put, uri, form, cancellationToken).Result;
+                            result = sendResult.Data;
+                            if (sendResult.IsSuccessful)
                             {
                                 LogInfoCallback("Upload success");
                                 return Result.Success();
                             }
-                            else if (cancellationToken.IsCancellationRequested && result1.Data == null)
+                            else if (cancellationToken.IsCancellationRequested && sendResult.Data == null)
                             {
-                                LogInfoCallback("Upload fail: " + String.Join(",", result1.Exceptions));
+                                LogInfoCallback("Upload fail: " + String.Join(",", sendResult.Exceptions));
                             }
                             else
                             {
