@@ -32,7 +32,6 @@ namespace UnifiedTools
 
                 try
                 {
-                    string location = string.Empty;
                     //use old registrykey method to see if we are maybe targeting a 32-bit insteda of a 64 bit registry
 
                     IRegistryKey regKey = RegistryAccessor.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
@@ -40,10 +39,8 @@ namespace UnifiedTools
 
                     if (regKey != null)
                     {
-                        location = regKey.GetValue("location", null) as string;
+                        _tool = regKey.GetValue("location", null) as string;
                         regKey.Dispose();
-
-                        _tool = location;
                     }
                 }
                 catch (Exception)
@@ -121,11 +118,11 @@ namespace UnifiedTools
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 
-            ProcessStartInfo psi = new ProcessStartInfo(System.Environment.ExpandEnvironmentVariables("%windir%") + "\\sysnative\\cmd.exe");
+            ProcessStartInfo psi = new ProcessStartInfo(Environment.ExpandEnvironmentVariables("%windir%") + "\\sysnative\\cmd.exe");
             psi.Arguments = "/C \"" + _tool + "\" " + arguments;
             psi.WorkingDirectory = this.InstallPath;
             psi.WindowStyle = ProcessWindowStyle.Hidden;
@@ -144,7 +141,7 @@ namespace UnifiedTools
                 psi.WindowStyle = ProcessWindowStyle.Normal;
             }
 
-            string version = "";
+            string output = "";
 
             using (Process p = Process.Start(psi))
             {
@@ -156,7 +153,7 @@ namespace UnifiedTools
                 {
                     while (!p.StandardOutput.EndOfStream)
                     {
-                        version += p.StandardOutput.ReadLine();
+                        output += p.StandardOutput.ReadLine();
                     }
                 }
 
@@ -165,7 +162,7 @@ namespace UnifiedTools
                 {
                     return null;
                 }
-                return version;
+                return output;
             }
         }
 
@@ -173,11 +170,10 @@ namespace UnifiedTools
         {
             if (File.Exists(_tool))
             {
-                string test = ExecuteTool("--self-update");
-                if (test == null)
+                if (ExecuteTool("--self-update") == null)
                 {
                     // Require elevation
-                    test = ExecuteTool("--self-update", true);
+                    ExecuteTool("--self-update", true);
                 }
 
                 _tool = RegistryAccessor.GetValue(_toolRegistry, "location", null) as string;
@@ -205,7 +201,7 @@ namespace UnifiedTools
                     return "cmd://\"" + _tool + "\" --download-url";
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 
@@ -262,10 +258,10 @@ namespace UnifiedTools
                 var url = ExecuteTool("--download-url");
                 if ((url != null) && (url.StartsWith("http")))
                 {
-                    return (true); ;
+                    return true;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return false;
@@ -275,11 +271,11 @@ namespace UnifiedTools
         {
             try
             {
-                return (long.Parse(ExecuteTool("--upgrade-download-size")));
+                return long.Parse(ExecuteTool("--upgrade-download-size"));
             }
             catch
             {
-                return (0);
+                return 0;
             }
         }
 
@@ -287,11 +283,11 @@ namespace UnifiedTools
         {
             try
             {
-                return (ExecuteTool("--case-legend-url"));
+                return ExecuteTool("--case-legend-url");
             }
             catch
             {
-                return ("");
+                return "";
             }
         }
 
