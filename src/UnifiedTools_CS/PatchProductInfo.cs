@@ -59,7 +59,7 @@ namespace UnifiedTools_CS
 
         public bool IsValid(bool refuseIfProduct = true, bool refuseIfCannotDownload = true)
         {
-            if ((refuseIfProduct) && (PatchID == -1))
+            if ((refuseIfProduct) && (PatchID == (int)PatchEnum.NewProduct))
             {
                 return false;
             }
@@ -93,23 +93,23 @@ namespace UnifiedTools_CS
             }
 
             // check the product is not blocked by another product..
-            if (HandledProducts != null && HandledProducts.Count > 0 && PatchID != 0)
+            if (HandledProducts != null && HandledProducts.Count > 0 && PatchID != (int)PatchEnum.None)
             {
-                int maxCheck = 0;
-                int maxCount = 0;
+                int validCount = 0;
+                int blockedCount = 0;
                 foreach (SpecificProductVersion prod in HandledProducts)
                 {
                     if (prod.IsValid())
                     {
-                        maxCheck++;
-                        if (UnifiedTools.InstallationManager.Instance.IsPatchBlocked(prod.Product, (PatchProductInfo.PatchEnum)PatchID))
+                        validCount++;
+                        if (UnifiedTools.InstallationManager.Instance.IsPatchBlocked(prod.Product, (PatchEnum)PatchID))
                         {
-                            maxCount++;
+                            blockedCount++;
                         }
                     }
                 }
 
-                if (maxCount == maxCheck)
+                if (blockedCount == validCount)
                 {
                     return false;
                 }
@@ -120,11 +120,11 @@ namespace UnifiedTools_CS
                 _checkedAccess = true;
                 try
                 {
-                    HttpWebRequest r = (HttpWebRequest)WebRequest.Create(DownloadURL);
-                    r.Timeout = 1000;
-                    r.AddRange(0);
-                    r.Headers.Add("Accept-Encoding", "gzip, deflate");
-                    using (WebResponse response = r.GetResponse())
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(DownloadURL);
+                    request.Timeout = 1000;
+                    request.AddRange(0);
+                    request.Headers.Add("Accept-Encoding", "gzip, deflate");
+                    using (WebResponse response = request.GetResponse())
                     {
                         _canAccess = (response.ContentLength > 0);
                     }
@@ -139,7 +139,7 @@ namespace UnifiedTools_CS
             {
                 return true;
             }
-            return (_canAccess);
+            return _canAccess;
         }
 
 
@@ -194,7 +194,7 @@ namespace UnifiedTools_CS
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -293,7 +293,7 @@ namespace UnifiedTools_CS
             {
                 return GetValue(installationFolder).Trim().Equals(Value);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -301,7 +301,7 @@ namespace UnifiedTools_CS
 
         public string GetValue(string installationFolder = null)
         {
-            string version = "";
+            string output = "";
             string command = Command;
             if (!string.IsNullOrEmpty(installationFolder))
             {
@@ -312,10 +312,8 @@ namespace UnifiedTools_CS
             }
             if (File.Exists(command))
             {
-                string arguments = Argument;
-
-                ProcessStartInfo psi = new ProcessStartInfo(System.Environment.ExpandEnvironmentVariables("%windir%") + "\\sysnative\\cmd.exe");
-                psi.Arguments = "/C \"" + command + "\" " + arguments;
+                ProcessStartInfo psi = new ProcessStartInfo(Environment.ExpandEnvironmentVariables("%windir%") + "\\sysnative\\cmd.exe");
+                psi.Arguments = "/C \"" + command + "\" " + Argument;
                 psi.WorkingDirectory = installationFolder;
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
                 psi.UseShellExecute = false;
@@ -326,12 +324,12 @@ namespace UnifiedTools_CS
                 {
                     while (!p.StandardOutput.EndOfStream)
                     {
-                        version += p.StandardOutput.ReadToEnd();
+                        output += p.StandardOutput.ReadToEnd();
                     }
                     p.WaitForExit();
                 }
             }
-            return version;
+            return output;
         }
     }
 }
