@@ -117,7 +117,7 @@ namespace UnifiedTools {
             if (currentUserOnly && key.Contains("HKEY_LOCAL_MACHINE"))
                 key = key.Replace("HKEY_LOCAL_MACHINE", "HKEY_CURRENT_USER");
 
-            Lleap.Common.Abstractions.RegistryAccessor.SetValue(key, value, content);
+            RegistryAccessor.SetValue(key, value, content);
         }
 
         public string GetProductRegistryEntry(string value) {
@@ -153,19 +153,19 @@ namespace UnifiedTools {
                     key = key + "\\" + value;
 
                 if (key.StartsWith("HKEY_LOCAL_MACHINE")) {
-                    var haspath = RegistryAccessor.LocalMachine.OpenSubKey(key.Substring(@"HKEY_LOCAL_MACHINE\".Length), false);
+                    var subKey = RegistryAccessor.LocalMachine.OpenSubKey(key.Substring(@"HKEY_LOCAL_MACHINE\".Length), false);
 
-                    if (haspath != null)
-                        using (haspath)
-                            return haspath.GetSubKeyNames();
+                    if (subKey != null)
+                        using (subKey)
+                            return subKey.GetSubKeyNames();
                 }
 
                 if (key.StartsWith("HKEY_CURRENT_USER")) {
-                    var haspath = RegistryAccessor.CurrentUser.OpenSubKey(key.Substring(@"HKEY_CURRENT_USER\".Length), false);
+                    var subKey = RegistryAccessor.CurrentUser.OpenSubKey(key.Substring(@"HKEY_CURRENT_USER\".Length), false);
 
-                    if (haspath != null)
-                        using (haspath)
-                            return haspath.GetSubKeyNames();
+                    if (subKey != null)
+                        using (subKey)
+                            return subKey.GetSubKeyNames();
                 }
 
                 return new string[0];
@@ -196,7 +196,7 @@ namespace UnifiedTools {
 
             if (key != null && key.Contains("HKEY_LOCAL_MACHINE")) {
                 // A per-user copy of a machine-wide setting overrides the machine-wide one.
-                returnvalue = Lleap.Common.Abstractions.RegistryAccessor.GetValue(key.Replace("HKEY_LOCAL_MACHINE", "HKEY_CURRENT_USER"), value, null) as string;
+                returnvalue = RegistryAccessor.GetValue(key.Replace("HKEY_LOCAL_MACHINE", "HKEY_CURRENT_USER"), value, null) as string;
             }
 
             if (returnvalue != null) {
@@ -225,12 +225,12 @@ namespace UnifiedTools {
             }
 
             if (returnvalue == null) {
-                returnvalue = Lleap.Common.Abstractions.RegistryAccessor.GetValue(key, value, null) as string;
+                returnvalue = RegistryAccessor.GetValue(key, value, null) as string;
 
                 // Adds a fallback to the 32-bit registry view when the value is absent from the
                 // default view.
                 if (returnvalue == null && key.Contains(@"HKEY_LOCAL_MACHINE\Software")) {
-                    returnvalue = Lleap.Common.Abstractions.RegistryAccessor.GetValue(key.Replace(@"HKEY_LOCAL_MACHINE\Software", @"HKEY_LOCAL_MACHINE\Software\WOW6432Node"), value, null) as string;
+                    returnvalue = RegistryAccessor.GetValue(key.Replace(@"HKEY_LOCAL_MACHINE\Software", @"HKEY_LOCAL_MACHINE\Software\WOW6432Node"), value, null) as string;
                 }
             }
 

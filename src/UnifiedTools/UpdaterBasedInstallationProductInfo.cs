@@ -114,20 +114,20 @@ namespace UnifiedTools
 
                         foreach (string subKeyName in key.GetSubKeyNames())
                         {
-                            IRegistryKey rk = key.OpenSubKey(subKeyName, false);
+                            IRegistryKey subKey = key.OpenSubKey(subKeyName, false);
                             try
                             {
-                                object value = rk.GetValue(regValue, null);
+                                object value = subKey.GetValue(regValue, null);
                                 if (value != null && ((string)value).Equals(regKey))
                                 {
-                                    Version = (string)rk.GetValue(VersionRegValue, null);
+                                    Version = (string)subKey.GetValue(VersionRegValue, null);
                                     break;
                                 }
                             }
-                            catch (Exception ex) { }
+                            catch (Exception) { }
                         }
                     }
-                    catch (Exception ex) { }
+                    catch (Exception) { }
                 }
                 else
                 {
