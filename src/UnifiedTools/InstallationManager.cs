@@ -59,8 +59,8 @@ namespace UnifiedTools
         #endregion singleton
 
         /// <summary>
-        /// Every InstallationEnum member except PatientMonitor's siblings is filled by Initialize.
-        /// GetInstallation throws KeyNotFoundException for any member left out here.
+        /// Initialize fills every InstallationEnum member. GetInstallation throws
+        /// KeyNotFoundException for any member left out here.
         /// </summary>
         protected Dictionary<InstallationEnum, InstallationProductInfo> installations = new Dictionary<InstallationEnum, InstallationProductInfo>();
         /**
@@ -384,7 +384,7 @@ namespace UnifiedTools
         public UnifiedTools_CS.PatchProductContainer LoadPatchesFromString(string xmlData) {
             System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(typeof(UnifiedTools_CS.PatchProductContainer));
 
-            return xs.Deserialize(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xmlData))) as UnifiedTools_CS.PatchProductContainer;
+            return xs.Deserialize(new MemoryStream(Encoding.UTF8.GetBytes(xmlData))) as UnifiedTools_CS.PatchProductContainer;
         }
 
         /// <summary>
@@ -393,8 +393,8 @@ namespace UnifiedTools
         /// is blocked and "--0" is not. A missing value means not blocked.
         /// </summary>
         public bool IsPatchBlocked(InstallationEnum product, UnifiedTools_CS.PatchProductInfo.PatchEnum patchEnum) {
-            InstallationProductInfo i = this.GetInstallation(product);
-            string blockenc = i.GetProductRegistryEntry("Patches\\" + i.Version + "\\" + ((int)patchEnum), "Block");
+            InstallationProductInfo info = this.GetInstallation(product);
+            string blockenc = info.GetProductRegistryEntry("Patches\\" + info.Version + "\\" + ((int)patchEnum), "Block");
 
             if (blockenc == null)
                 return false;
@@ -507,7 +507,7 @@ namespace UnifiedTools
         /// nothing matches.
         /// </summary>
         public InstallationProductInfo GetRunningInstallation() {
-            string currentPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
+            string currentPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
 
             foreach (KeyValuePair<InstallationEnum, InstallationProductInfo> val in this.installations) {
                 if (val.Value != null && val.Value.InstallPath != null && currentPath.Contains(val.Value.InstallPath)) {
@@ -524,11 +524,11 @@ namespace UnifiedTools
         /// installed give null, and so does a missing value.
         /// </summary>
         public string GetBranchOrNull(InstallationManager.InstallationEnum product) {
-            UpdaterBasedInstallationProductInfo uia = Instance.GetInstallation(product) as UpdaterBasedInstallationProductInfo;
-            if (!uia.Installed)
+            UpdaterBasedInstallationProductInfo info = Instance.GetInstallation(product) as UpdaterBasedInstallationProductInfo;
+            if (!info.Installed)
                 return null;
 
-            return RegistryAccessor.GetValue(UINSTALL_REG_BASE_KEY + uia.ProductName, REG_VALUE_BRANCH)?.ToString();
+            return RegistryAccessor.GetValue(UINSTALL_REG_BASE_KEY + info.ProductName, REG_VALUE_BRANCH)?.ToString();
         }
 
         /// <summary>
@@ -536,9 +536,9 @@ namespace UnifiedTools
         /// case at any position, the first character included. Otherwise it returns null.
         /// </summary>
         public string GetBetaOrNull(InstallationManager.InstallationEnum product) {
-            string br = this.GetBranchOrNull(product);
-            if (!string.IsNullOrEmpty(br) && br.IndexOf(BETA_INDICATOR, StringComparison.InvariantCultureIgnoreCase) >= 0) {
-                return br;
+            string branch = this.GetBranchOrNull(product);
+            if (!string.IsNullOrEmpty(branch) && branch.IndexOf(BETA_INDICATOR, StringComparison.InvariantCultureIgnoreCase) >= 0) {
+                return branch;
             }
 
             return null;
